@@ -4,11 +4,8 @@ using System.Threading;
 using ABB.Robotics;
 using ABB.Robotics.Controllers;
 using ABB.Robotics.Controllers.RapidDomain;
-using ABB.Robotics.Controllers.Discovery;
-using ABB.Robotics.Controllers.EventLogDomain;
 using ABB.Robotics.Controllers.ConfigurationDomain;  
 using ABB.Robotics.Controllers.IOSystemDomain;
-using ABB.Robotics.Controllers.FileSystemDomain;
 using Type = ABB.Robotics.Controllers.ConfigurationDomain.Type;
 using Attribute = ABB.Robotics.Controllers.ConfigurationDomain.Attribute;
 
