@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Threading;
+using ABB.Robotics.Controllers;
+using ABB.Robotics.Controllers.RapidDomain;
 using Xunit;
 
 // DispenseSystem keeps its controller in a static, and VIRTUAL_CONTROLLER is the process's.
@@ -57,6 +59,32 @@ namespace ABB.Robotics.Processes.Dispense.Tests
             }
             Assert.True(system.Ready);
             return system;
+        }
+
+        /// <summary>
+        /// Writes a datum of T_ROB1 through a controller handle of its own, as the RAPID program would.
+        /// </summary>
+        public static void WriteRapid(string module, string name, string literal)
+        {
+            using (Controller program = new Controller())
+            using (RapidData data = program.Rapid.GetRapidData("T_ROB1", module, name))
+            {
+                IRapidData value = data.Value;
+                value.FillFromString(literal);
+                data.Value = value;
+            }
+        }
+
+        /// <summary>
+        /// Reads a datum of T_ROB1 through a controller handle of its own.
+        /// </summary>
+        public static string ReadRapid(string module, string name)
+        {
+            using (Controller program = new Controller())
+            using (RapidData data = program.Rapid.GetRapidData("T_ROB1", module, name))
+            {
+                return data.Value.ToString();
+            }
         }
 
         public void Dispose()
