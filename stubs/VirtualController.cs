@@ -261,7 +261,14 @@ namespace ABB.Robotics.Controllers
 
         private static string DefaultLiteral(string type, int length)
         {
-            string value = type.ToLowerInvariant() == "num" ? "0" : type.ToLowerInvariant() == "bool" ? "FALSE" : type.ToLowerInvariant() == "string" ? "\"\"" : string.Empty;
+            string value;
+            switch (type.ToLowerInvariant())
+            {
+                case "num": value = "0"; break;
+                case "bool": value = "FALSE"; break;
+                case "string": value = "\"\""; break;
+                default: value = string.Empty; break;
+            }
             return length > 0 ? "[" + string.Join(",", Enumerable.Repeat(value, length)) + "]" : value;
         }
 
