@@ -38,6 +38,24 @@ namespace ABB.Robotics.Processes.Dispense.Tests
         }
 
         [Fact]
+        public void ABackgroundReadThatFailsTellsTheGuiItIsNotReady()
+        {
+            using (SampleController sample = new SampleController())
+            {
+                // A flow signal configured on a digital signal can't be created.
+                sample.Edit("SYSPAR/PROC.cfg", "-ao_flow1 \"aoGlueFlow\"", "-ao_flow1 \"doGlueActive\"");
+                using (DispenseSystem system = new DispenseSystem())
+                {
+                    object ready = null;
+                    system.ReadyChanged += (sender, e) => ready = sender;
+                    system.ReadEquipmentSignals(null);
+                    Assert.Equal(false, ready);
+                    Assert.False(system.Ready);
+                }
+            }
+        }
+
+        [Fact]
         public void OnlyRobotTasksWithTheBaseModuleDispense()
         {
             using (SampleController sample = new SampleController())

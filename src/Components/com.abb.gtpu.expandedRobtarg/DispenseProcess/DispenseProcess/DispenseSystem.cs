@@ -384,7 +384,13 @@ namespace ABB.Robotics.Processes.Dispense
 				ReadyChanged(Ready, null);
 			}
 			catch(Exception)
-			{}
+			{
+				//The signals could not all be read: tell the waiting GUI that it is not ready.
+				if (!Ready && ReadyChanged != null)
+				{
+					ReadyChanged(Ready, EventArgs.Empty);
+				}
+			}
 		}
 		#endregion
 
