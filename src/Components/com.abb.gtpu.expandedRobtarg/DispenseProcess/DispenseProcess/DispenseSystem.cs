@@ -386,9 +386,9 @@ namespace ABB.Robotics.Processes.Dispense
 			catch(Exception)
 			{
 				//The signals could not all be read: tell the waiting GUI that it is not ready.
-				if (!Ready && ReadyChanged != null)
+				if (!Ready)
 				{
-					ReadyChanged(Ready, EventArgs.Empty);
+					_ready_Changed(this, null);
 				}
 			}
 		}
