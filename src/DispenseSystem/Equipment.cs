@@ -746,66 +746,66 @@ namespace ABB.Robotics.Processes.Dispense
 		
 
 		// Private events
-		private EventHandler _myEvent1;
-		private EventHandler _myEvent2;
-		private EventHandler _myEvent3;
-		private EventHandler _myEvent4;
-		private EventHandler _myEvent5;
+		private EventHandler _operatingModeChanged;
+		private EventHandler _executionStatusChanged;
+		private EventHandler _simulatedChanged;
+		private EventHandler _corr1Changed;
+		private EventHandler _corr2Changed;
 
 		//Public events
 		public event EventHandler OperatingModeChanged
 		{
 			add
 			{
-				_myEvent1 = (System.EventHandler) System.Delegate.Combine(_myEvent1, value);
+				_operatingModeChanged = (System.EventHandler) System.Delegate.Combine(_operatingModeChanged, value);
 			}
 			remove
 			{
-				_myEvent1 = (System.EventHandler) System.Delegate.Remove(_myEvent1, value);
+				_operatingModeChanged = (System.EventHandler) System.Delegate.Remove(_operatingModeChanged, value);
 			}
 		}
         public event EventHandler ExecutionStatusChanged
 		{
 			add
 			{
-				_myEvent2 = (System.EventHandler) System.Delegate.Combine(_myEvent2, value);
+				_executionStatusChanged = (System.EventHandler) System.Delegate.Combine(_executionStatusChanged, value);
 			}
 			remove
 			{
-				_myEvent2 = (System.EventHandler) System.Delegate.Remove(_myEvent2, value);
+				_executionStatusChanged = (System.EventHandler) System.Delegate.Remove(_executionStatusChanged, value);
 			}
 		}
 		public event EventHandler SimulatedChanged
 		{
 			add
 			{
-				_myEvent3 = (System.EventHandler) System.Delegate.Combine(_myEvent3, value);
+				_simulatedChanged = (System.EventHandler) System.Delegate.Combine(_simulatedChanged, value);
 			}
 			remove
 			{
-				_myEvent3 = (System.EventHandler) System.Delegate.Remove(_myEvent3, value);
+				_simulatedChanged = (System.EventHandler) System.Delegate.Remove(_simulatedChanged, value);
 			}
 		}
 		public event EventHandler Corr1Changed
 		{
 			add
 			{
-				_myEvent4 = (System.EventHandler) System.Delegate.Combine(_myEvent4, value);
+				_corr1Changed = (System.EventHandler) System.Delegate.Combine(_corr1Changed, value);
 			}
 			remove
 			{
-				_myEvent4 = (System.EventHandler) System.Delegate.Remove(_myEvent4, value);
+				_corr1Changed = (System.EventHandler) System.Delegate.Remove(_corr1Changed, value);
 			}
 		}
 		public event EventHandler Corr2Changed
 		{
 			add
 			{
-				_myEvent5 = (System.EventHandler) System.Delegate.Combine(_myEvent5, value);
+				_corr2Changed = (System.EventHandler) System.Delegate.Combine(_corr2Changed, value);
 			}
 			remove
 			{
-				_myEvent5 = (System.EventHandler) System.Delegate.Remove(_myEvent5, value);
+				_corr2Changed = (System.EventHandler) System.Delegate.Remove(_corr2Changed, value);
 			}
 		}
 
@@ -981,9 +981,9 @@ namespace ABB.Robotics.Processes.Dispense
 				}
 
 				// Fire event
-				if(_myEvent1 != null)
+				if(_operatingModeChanged != null)
 				{
-					_myEvent1(this, System.EventArgs.Empty);
+					_operatingModeChanged(this, System.EventArgs.Empty);
 				}
 			}
 			catch(Exception e2)
@@ -1006,9 +1006,9 @@ namespace ABB.Robotics.Processes.Dispense
 					_isExecuting = false;
 				}
 				// Fire event
-				if(_myEvent2 != null)
+				if(_executionStatusChanged != null)
 				{
-					_myEvent2(this, System.EventArgs.Empty);
+					_executionStatusChanged(this, System.EventArgs.Empty);
 				}
 			}
 			catch(Exception e2)
@@ -1024,9 +1024,9 @@ namespace ABB.Robotics.Processes.Dispense
                 _isDry = Convert.ToBoolean(_rdIsDry.Value.ToString());					
 
 				// Fire event
-				if(_myEvent3 != null)
+				if(_simulatedChanged != null)
 				{
-					_myEvent3(this, System.EventArgs.Empty);
+					_simulatedChanged(this, System.EventArgs.Empty);
 				}
 			}
 			catch(Exception e2)
@@ -1041,9 +1041,9 @@ namespace ABB.Robotics.Processes.Dispense
                 _globalFl1Corr = Convert.ToInt32(_rdCorrF1.Value.ToString());					
 
 				// Fire event
-				if(_myEvent4 != null)
+				if(_corr1Changed != null)
 				{
-					_myEvent4(this, System.EventArgs.Empty);
+					_corr1Changed(this, System.EventArgs.Empty);
 				}
 			}
 			catch(Exception e2)
@@ -1058,9 +1058,9 @@ namespace ABB.Robotics.Processes.Dispense
                 _globalFl2Corr = Convert.ToInt32(_rdCorrF2.Value.ToString());					
 
 				// Fire event
-				if(_myEvent5 != null)
+				if(_corr2Changed != null)
 				{
-					_myEvent5(this, System.EventArgs.Empty);
+					_corr2Changed(this, System.EventArgs.Empty);
 				}
 			}
 			catch(Exception e2)
