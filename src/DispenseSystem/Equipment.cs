@@ -996,8 +996,7 @@ namespace ABB.Robotics.Processes.Dispense
 		{
 			try
 			{
-				ABB.Robotics.Controllers.RapidDomain.ExecutionStatusChangedEventArgs es = e;
-				if(es.NewStatus == ABB.Robotics.Controllers.RapidDomain.ExecutionStatus.Running)
+				if(e.NewStatus == ABB.Robotics.Controllers.RapidDomain.ExecutionStatus.Running)
 				{
 					_isExecuting = true;
 				}
