@@ -136,9 +136,7 @@ namespace ABB.Robotics.Processes.Dispense
                 // Create a SymbolSearchProperties instance of Rapidsymbol
                 // and set the properties
                 RapidSymbolSearchProperties rapidSymbolSearchProperties = RapidSymbolSearchProperties.CreateDefault();
-                SymbolTypes symType = 0;
-
-                symType = SymbolTypes.VariableReadWrite | SymbolTypes.VariableReadOnly |
+                SymbolTypes symType = SymbolTypes.VariableReadWrite | SymbolTypes.VariableReadOnly |
                 SymbolTypes.DisabledVariableReadOnly | SymbolTypes.PersistentReadWrite |
                 SymbolTypes.PersistentReadOnly;
 
@@ -157,9 +155,7 @@ namespace ABB.Robotics.Processes.Dispense
                     sym = task.SearchRapidSymbol(rapidSymbolSearchProperties, string.Empty, searchString);
                 }
                 
-                RapidData rd = (RapidData)sym[0];
-
-                return rd;
+                return (RapidData)sym[0];
 
             }
             catch (GeneralException)
